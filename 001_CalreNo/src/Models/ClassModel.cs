@@ -149,4 +149,40 @@ namespace CalreNo.Models
         public Boolean Resultado { get; set; }
         public string Error { get; set; }
     }
+
+    /// <summary>
+    /// Taxpayer lookup reply; on failure it carries the requested CUIT and the reason in Errores.
+    /// </summary>
+    public class Constancia
+    {
+        public long CUIT { get; set; }
+        public string Errores { get; set; }
+    }
+
+    public class PtoVenta
+    {
+        public int Nro { get; set; }
+        public int EmisionTipo { get; set; }
+        public bool Bloqueado { get; set; }
+    }
+
+    /// <summary>
+    /// Invoice QR payload; lower-case names are the JSON field names of the tax authority's QR.
+    /// </summary>
+    public class QRData
+    {
+        public int ver { get; set; }
+        public string fecha { get; set; }
+        public long cuit { get; set; }
+        public int ptoVta { get; set; }
+        public int tipoCmp { get; set; }
+        public int nroCmp { get; set; }
+        public decimal importe { get; set; }
+        public string moneda { get; set; }
+        public decimal ctz { get; set; }
+        public int tipoDocRec { get; set; }
+        public long nroDocRec { get; set; }
+        public string tipoCodAut { get; set; }
+        public long codAut { get; set; }
+    }
 }
