@@ -35,7 +35,7 @@ namespace CalreNo.Business
 
             // BaseAddress can only be set before the shared client sends its first request, so
             // building a second instance after any call throws.
-            client.BaseAddress = new System.Uri("https://api.mercadolibre.com");
+            client.BaseAddress = new System.Uri(ConfigurationManager.AppSettings["MP_API_URL"] ?? "https://api.mercadolibre.com");
             client.DefaultRequestHeaders.Accept.Clear();
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             // Add appends rather than replaces, so each new instance adds these headers again to
