@@ -323,7 +323,7 @@ namespace JalbeDex
         static void DescargarZipAPI(string Version)
         {
             string destinationPath = Path.Combine(AppPath, Version + ".zip");
-            string downloadUrl = $"https://api.vendor.example/Update/market/" + Version;
+            string downloadUrl = (ConfigurationManager.AppSettings["UPDATE_URL"] ?? "https://api.vendor.example/Update/market/") + Version;
             Funciones.write(string.Format("Conectandose con la API de EVRALIX..."), true);
             using (WebClient webClient = new WebClient())
             {
