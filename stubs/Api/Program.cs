@@ -144,7 +144,12 @@ app.MapPost("/fe/caeainformar", (FEComprobante request) =>
                 : null;
             return new FECAEADetalle { CbteNumero = c.CbteDesde, CbteFecha = c.CbteFecha, CAEA = c.CAEA, Resultado = observaciones == null ? "A" : "R", Observaciones = observaciones };
         }).ToList();
-        return new FECAEAInfRta { CbteTipo = request.CbteTipo, PtoVenta = request.PtoVenta, Resultado = detalle.All(d => d.Resultado == "A"), Detalle = detalle };
+        return new FECAEAInfRta
+        {
+            CbteTipo = request.CbteTipo, PtoVenta = request.PtoVenta, Detalle = detalle,
+            Resultado = detalle.Count > 0 && detalle.All(d => d.Resultado == "A"),
+            Error = detalle.Count == 0 ? "No hay comprobantes para informar" : null
+        };
     }
 });
 
