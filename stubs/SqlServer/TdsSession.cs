@@ -185,7 +185,8 @@ sealed class TdsSession : IDisposable
     {
         const ushort ExecuteSql = 10;
         ushort nameLength = reader.ReadUInt16();
-        string procedure = nameLength == 0xFFFF ? (reader.ReadUInt16() == ExecuteSql ? "sp_executesql" : "?") : new string(reader.ReadChars(nameLength));
+        bool executeSql = nameLength == 0xFFFF ? reader.ReadUInt16() == ExecuteSql
+            : new string(reader.ReadChars(nameLength)).Equals("sp_executesql", StringComparison.OrdinalIgnoreCase);
         reader.ReadUInt16();
         var parameters = new List<(string, object)>();
         while (reader.BaseStream.Position < reader.BaseStream.Length)
@@ -194,9 +195,9 @@ sealed class TdsSession : IDisposable
             reader.ReadByte();
             parameters.Add((name, ReadValue(reader)));
         }
-        if (procedure != "sp_executesql")
+        if (!executeSql)
         {
-            WriteError($"Could not find stored procedure '{procedure}'.");
+            WriteError("Only sp_executesql is served here.");
             WriteDone(0xFE, DoneError, 0);
             return;
         }
