@@ -25,8 +25,18 @@ namespace CalreNo.Example
             }
 
             int next = 1;
-            object[] values = parameters.Select(p => p.IsOut ? null
-                : Convert.ChangeType(args[next++], p.ParameterType.IsByRef ? p.ParameterType.GetElementType() : p.ParameterType, CultureInfo.InvariantCulture)).ToArray();
+            object[] values;
+            try
+            {
+                values = parameters.Select(p => p.IsOut ? null
+                    : Convert.ChangeType(args[next++], p.ParameterType.IsByRef ? p.ParameterType.GetElementType() : p.ParameterType, CultureInfo.InvariantCulture)).ToArray();
+            }
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
+            {
+                // What IDispatch answers as a type mismatch.
+                Console.Error.WriteLine($"Error: el argumento {next - 1} no es del tipo de {parameters[next - 2].Name}: {ex.Message}");
+                return 2;
+            }
             try
             {
                 Console.WriteLine(method.Invoke(new Main(), values));
