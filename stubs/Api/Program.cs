@@ -19,7 +19,7 @@ var app = builder.Build();
 var data = JsonSerializer.Deserialize<Data>(File.ReadAllText("data.json"));
 var state = new object();
 var lastNumbers = new Dictionary<(int Tipo, int PtoVenta), long>();
-var invoices = new List<(FEConsulta Key, string Fecha, double Total, FERespuesta Cae)>();
+var invoices = new Dictionary<(int Tipo, int PtoVenta, long Nro), (string Fecha, double Total, FERespuesta Cae)>();
 var delivered = new HashSet<int>();
 foreach (var caea in data.CAEAs)
     SetValidity(caea, $"{caea.Periodo}01");
@@ -72,7 +72,7 @@ app.MapPost("/fe/caesolicitar", (FEComprobante request) =>
                 CAE = NewCode(),
                 Vencimiento = DateTime.ParseExact(c.CbteFecha, "yyyyMMdd", null).AddDays(10).ToString("yyyyMMdd")
             };
-            invoices.Add((new FEConsulta { CbteTipo = request.CbteTipo, PtoVenta = request.PtoVenta, CbteNro = c.CbteDesde }, c.CbteFecha, c.ImpTotal, answer));
+            invoices[(request.CbteTipo, request.PtoVenta, c.CbteDesde)] = (c.CbteFecha, c.ImpTotal, answer);
         }
         lastNumbers[(request.CbteTipo, request.PtoVenta)] = last;
         return answer;
@@ -82,17 +82,15 @@ app.MapPost("/fe/caesolicitar", (FEComprobante request) =>
 app.MapPost("/fe/caeconsultar", (FEConsulta request) =>
 {
     lock (state)
-    {
-        var found = invoices.FirstOrDefault(i => i.Key.CbteTipo == request.CbteTipo && i.Key.PtoVenta == request.PtoVenta && i.Key.CbteNro == request.CbteNro);
-        return found.Cae ?? new FERespuesta { Resultado = false, Error = $"Comprobante {request.CbteNro} no autorizado" };
-    }
+        return invoices.TryGetValue((request.CbteTipo, request.PtoVenta, request.CbteNro), out var found)
+            ? found.Cae : new FERespuesta { Resultado = false, Error = $"Comprobante {request.CbteNro} no autorizado" };
 });
 
 app.MapPost("/fe/caevalidar", (FEValidacion request) =>
 {
     lock (state)
-        return invoices.Any(i => i.Key.CbteTipo == request.CbteTipo && i.Key.PtoVenta == request.PtoVenta && i.Key.CbteNro == request.CbteNro
-                && i.Fecha == request.CbteFch && Same(i.Total, request.ImpTotal) && i.Cae.CAE == request.CodAutorizacion)
+        return invoices.TryGetValue((request.CbteTipo, request.PtoVenta, request.CbteNro), out var found)
+                && found.Fecha == request.CbteFch && Same(found.Total, request.ImpTotal) && found.Cae.CAE == request.CodAutorizacion
             ? new FERespuesta { Resultado = true }
             : new FERespuesta { Resultado = false, Error = "No existe un comprobante autorizado con esos datos" };
 });
@@ -106,8 +104,8 @@ app.MapPost("/fe/caeasolicitar", (int periodo, short orden) =>
         var caea = data.CAEAs.FirstOrDefault(c => c.Periodo == periodo && c.Orden == orden);
         if (caea == null)
         {
-            caea = new FECAEARespuesta { CAEA = NewCode(), Periodo = periodo, Orden = orden, FecProceso = DateTime.Today.ToString("yyyyMMdd") };
-            SetValidity(caea, caea.FecProceso);
+            caea = new FECAEARespuesta { CAEA = NewCode(), Periodo = periodo, Orden = orden };
+            SetValidity(caea, DateTime.Today.ToString("yyyyMMdd"));
             data.CAEAs.Add(caea);
         }
         return caea;

@@ -41,7 +41,7 @@ sealed class TdsSession : IDisposable
                 case Login: WriteLoginReply(message); break;
                 case Batch:
                     SkipAllHeaders(reader);
-                    Execute(reader.ReadChars((message.Length - (int)reader.BaseStream.Position) / 2), new(), false);
+                    Execute(new string(reader.ReadChars((message.Length - (int)reader.BaseStream.Position) / 2)), new(), false);
                     break;
                 case Rpc:
                     SkipAllHeaders(reader);
@@ -201,7 +201,7 @@ sealed class TdsSession : IDisposable
             WriteDone(0xFE, DoneError, 0);
             return;
         }
-        Execute(((string)parameters[0].Item2).ToCharArray(), parameters.Skip(2).ToList(), true);
+        Execute((string)parameters[0].Item2, parameters.Skip(2).ToList(), true);
     }
 
     static object ReadValue(BinaryReader reader)
@@ -262,11 +262,11 @@ sealed class TdsSession : IDisposable
     }
 
     /// <summary>Runs the statements and writes each result set described by the schema's declared types.</summary>
-    void Execute(char[] text, List<(string, object)> parameters, bool inProcedure)
+    void Execute(string text, List<(string, object)> parameters, bool inProcedure)
     {
         using var command = db.CreateCommand();
         // T-SQL spellings that SQLite lacks.
-        command.CommandText = Regex.Replace(new string(text), @"\bISNULL\s*\(", "IFNULL(", RegexOptions.IgnoreCase);
+        command.CommandText = Regex.Replace(text, @"\bISNULL\s*\(", "IFNULL(", RegexOptions.IgnoreCase);
         command.Transaction = transaction;
         foreach (var (name, value) in parameters)
             command.Parameters.AddWithValue(name, value);
