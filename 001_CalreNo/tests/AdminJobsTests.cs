@@ -109,6 +109,7 @@ namespace CalreNo.Tests
         {
             var known = Read<Constancia>(main.CUITConsultar("30712345678"));
             Assert.Equal(30712345678L, known.CUIT);
+            Assert.Equal("ALMACEN SUR SA", known.RazonSocial);
             Assert.Null(known.Errores);
             var unknown = Read<Constancia>(main.CUITConsultar("20999999993"));
             Assert.Equal(20999999993L, unknown.CUIT);

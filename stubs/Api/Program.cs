@@ -153,7 +153,7 @@ app.MapPost("/fe/caeainformar", (FEComprobante request) =>
 
 app.MapGet("/fe/cuitconsultar", (long persona) =>
 {
-    var found = data.Contribuyentes.Where(c => c.GetProperty("CUIT").GetInt64() == persona).ToList();
+    var found = data.Contribuyentes.Where(c => c.CUIT == persona).ToList();
     return found.Count == 0 ? Results.NotFound() : Results.Ok(found[0]);
 });
 
@@ -215,5 +215,5 @@ static void SetValidity(FECAEARespuesta caea, string fecProceso)
 
 record Mensaje(int Id, string Cuit, string Clave, string Descripcion, DateTime Fecha);
 
-record Data(List<PtoVenta> PuntosVenta, List<JsonElement> Contribuyentes, List<string> Cuentas, List<FECAEARespuesta> CAEAs,
+record Data(List<PtoVenta> PuntosVenta, List<Constancia> Contribuyentes, List<string> Cuentas, List<FECAEARespuesta> CAEAs,
     List<Versiones> Versiones, List<Mensaje> Mensajes);

@@ -156,6 +156,9 @@ namespace CalreNo.Models
     public class Constancia
     {
         public long CUIT { get; set; }
+        public string RazonSocial { get; set; }
+        public string CondicionIva { get; set; }
+        public string Domicilio { get; set; }
         public string Errores { get; set; }
     }
 
