@@ -150,7 +150,7 @@ namespace CalreNo
         {
             var dbAccess = new DbAccess();
             DataSet ds = dbAccess.LeerComprobante(IdComprobante);
-            if (ds != null)
+            if (ds != null && ds.Tables["Comprobantes"]?.Rows.Count > 0)
             {
                 var Ivas = new List<Iva>();
                 // Each tax rate row becomes one entry; Codigo is stored as text and must hold a
@@ -256,7 +256,7 @@ namespace CalreNo
         {
             var dbAccess = new DbAccess();
             DataSet ds = dbAccess.LeerComprobante(IdComprobante);
-            if (ds != null)
+            if (ds != null && ds.Tables["Comprobantes"]?.Rows.Count > 0)
             {
                 Boolean Resultado;
                 DataRow drComprobante = ds.Tables["Comprobantes"].Rows[0];

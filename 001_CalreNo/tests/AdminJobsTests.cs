@@ -60,6 +60,17 @@ namespace CalreNo.Tests
         }
 
         [Fact]
+        public void CAESolicitarAndCAEConsultar_AnswerAReadErrorForAnInvoiceNotInTheDatabase()
+        {
+            string cae = "x", vto = "x", err = null;
+            Assert.False(main.CAESolicitar(99, ref cae, ref vto, ref err));
+            Assert.Equal(("", "", "Error al leer el comprobante"), (cae, vto, err));
+            cae = vto = "x"; err = null;
+            Assert.False(main.CAEConsultar(99, ref cae, ref vto, ref err));
+            Assert.Equal(("", "", "Error al leer el comprobante"), (cae, vto, err));
+        }
+
+        [Fact]
         public void CAEConsultar_GivesTheCaeOfAnAuthorizedInvoice()
         {
             string cae = Authorize(1), vto = null, err = null, found = null;
