@@ -153,8 +153,8 @@ app.MapPost("/fe/caeainformar", (FEComprobante request) =>
 
 app.MapGet("/fe/cuitconsultar", (long persona) =>
 {
-    var found = data.Contribuyentes.Where(c => c.CUIT == persona).ToList();
-    return found.Count == 0 ? Results.NotFound() : Results.Ok(found[0]);
+    var found = data.Contribuyentes.FirstOrDefault(c => c.CUIT == persona);
+    return found == null ? Results.NotFound() : Results.Ok(found);
 });
 
 app.MapGet("/versiones", (string SysGUID) =>
