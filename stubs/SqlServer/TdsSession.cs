@@ -270,7 +270,7 @@ sealed class TdsSession : IDisposable
         command.Transaction = transaction;
         foreach (var (name, value) in parameters)
             command.Parameters.AddWithValue(name, value);
-        byte done = inProcedure ? (byte)0xFF : (byte)0xFD;
+        byte done = inProcedure ? (byte)0xFF : (byte)0xFD, final = inProcedure ? (byte)0xFE : (byte)0xFD;
         try
         {
             using SqliteDataReader reader = command.ExecuteReader();
@@ -295,7 +295,7 @@ sealed class TdsSession : IDisposable
         catch (SqliteException ex)
         {
             WriteError(ex.Message);
-            WriteDone(inProcedure ? (byte)0xFE : (byte)0xFD, DoneError, 0);
+            WriteDone(final, DoneError, 0);
             return;
         }
         if (inProcedure)
@@ -303,7 +303,7 @@ sealed class TdsSession : IDisposable
             output.WriteByte(0x79);
             output.Write(new byte[4]);
         }
-        WriteDone(inProcedure ? (byte)0xFE : (byte)0xFD, 0, 0);
+        WriteDone(final, 0, 0);
     }
 
     record Column(string Name, byte Type, byte Scale)
