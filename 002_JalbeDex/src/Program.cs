@@ -39,8 +39,7 @@ namespace JalbeDex
             else
             {
                 int version;
-                Int32.TryParse(GetVersion(ConnectionStrings), out version);
-                if (CheckActualVersion(version) && !string.IsNullOrEmpty(version.ToString()))
+                if (Int32.TryParse(GetVersion(ConnectionStrings), out version) && CheckActualVersion(version))
                 {
                     Funciones.write("---------------------- Iniciando proceso de actualización del sistema ----------------------", true);
                     DescargarZipAPI(version.ToString());
@@ -83,16 +82,18 @@ namespace JalbeDex
             try
             {
                 string version = string.Empty;
-                SqlConnection connection = new SqlConnection(conn);
-                SqlCommand select = new SqlCommand("SELECT * FROM Parametros WHERE Nombre = 'VERSION'", connection);
-                connection.Open();
-                SqlDataReader reader = select.ExecuteReader();
-                while (reader.Read())
+                using (SqlConnection connection = new SqlConnection(conn))
                 {
-                    version = (string)reader["Valor"];
+                    SqlCommand select = new SqlCommand("SELECT * FROM Parametros WHERE Nombre = 'VERSION'", connection);
+                    connection.Open();
+                    SqlDataReader reader = select.ExecuteReader();
+                    while (reader.Read())
+                    {
+                        version = (string)reader["Valor"];
+                    }
+                    reader.Close();
+                    connection.Close();
                 }
-                reader.Close();
-                connection.Close();
                 return version;
             }
             catch (Exception ex)
@@ -105,12 +106,13 @@ namespace JalbeDex
         static void Descargar(string Version)
         {
             string ftpUrl = "ftp://ftp.vendor.example/" + Version + "/";
-            string ftpUserName = "<FTP_USER>";
-            string ftpPassword = "<FTP_PASSWORD>";
+            string ftpUserName = ConfigurationManager.AppSettings["FTP_USER"];
+            string ftpPassword = ConfigurationManager.AppSettings["FTP_PASSWORD"];
             Funciones.write(string.Format("Abriendo conexión al FTP de EVRALIX..."), true);
             FtpWebRequest request = (FtpWebRequest)WebRequest.Create(ftpUrl);
             request.Method = WebRequestMethods.Ftp.ListDirectory;
             request.Credentials = new NetworkCredential(ftpUserName, ftpPassword);
+            request.EnableSsl = true;
             try
             {
                 using (FtpWebResponse response = (FtpWebResponse)request.GetResponse())
@@ -143,6 +145,7 @@ namespace JalbeDex
                                     var downloadRequest = (FtpWebRequest)WebRequest.Create(ftpUrl + file);
                                     downloadRequest.Method = WebRequestMethods.Ftp.DownloadFile;
                                     downloadRequest.Credentials = new NetworkCredential(ftpUserName, ftpPassword);
+                                    downloadRequest.EnableSsl = true;
 
                                     using (FtpWebResponse downloadResponse = (FtpWebResponse)downloadRequest.GetResponse())
                                     {
@@ -202,19 +205,16 @@ namespace JalbeDex
                 FileVersionInfo FVI = FileVersionInfo.GetVersionInfo(strEVRALIXMarket);
                 try
                 {
-                    var getVersion = FVI.ProductVersion.Split('.');
-                    string version = "";
-                    foreach (var ver in getVersion)
-                    {
-                        version = version + int.Parse(ver).ToString();
-                    }
-                    int ActualVersion = int.Parse(version);
-                    if (VersionDownload == ActualVersion)
+                    // The stored version holds one digit a part (301 is 3.0.1); both are compared
+                    // part by part, since joining the installed parts as digits puts 2.10 after 3.0.1.
+                    Version ActualVersion = new Version(FVI.ProductVersion);
+                    Version DownloadVersion = new Version(string.Join(".", VersionDownload.ToString().ToCharArray()));
+                    if (DownloadVersion == ActualVersion)
                     {
                         // Update
                         return true;
                     }
-                    else if (VersionDownload <= ActualVersion)
+                    else if (DownloadVersion <= ActualVersion)
                     {
                         Funciones.write(string.Format("La versión actual ({0}) de EVRALIXMarket es superior a la disponible en la descarga ({1}). Proceso finalizado.", ActualVersion.ToString(), VersionDownload.ToString()), true);
                         return false;
@@ -240,12 +240,13 @@ namespace JalbeDex
         static void DescargarZipFTP(string Version)
         {
             string ftpUrl = "ftp://ftp.vendor.example/";
-            string ftpUserName = "<FTP_USER>";
-            string ftpPassword = "<FTP_PASSWORD>";
+            string ftpUserName = ConfigurationManager.AppSettings["FTP_USER"];
+            string ftpPassword = ConfigurationManager.AppSettings["FTP_PASSWORD"];
             Funciones.write(string.Format("Abriendo conexión al FTP de EVRALIX..."), true);
             FtpWebRequest request = (FtpWebRequest)WebRequest.Create(ftpUrl);
             request.Method = WebRequestMethods.Ftp.ListDirectory;
             request.Credentials = new NetworkCredential(ftpUserName, ftpPassword);
+            request.EnableSsl = true;
             try
             {
                 using (FtpWebResponse response = (FtpWebResponse)request.GetResponse())
@@ -276,6 +277,7 @@ namespace JalbeDex
                                         var downloadRequest = (FtpWebRequest)WebRequest.Create(ftpUrl + file);
                                         downloadRequest.Method = WebRequestMethods.Ftp.DownloadFile;
                                         downloadRequest.Credentials = new NetworkCredential(ftpUserName, ftpPassword);
+                                        downloadRequest.EnableSsl = true;
 
                                         using (FtpWebResponse downloadResponse = (FtpWebResponse)downloadRequest.GetResponse())
                                         {
@@ -361,6 +363,10 @@ namespace JalbeDex
                         continue;
                     }
                     Funciones.write(string.Format("Extrayendo \"{0}\"...", entryPath), true);
+                    // Entries may sit in subfolders, and a folder's own entry has no file name.
+                    Directory.CreateDirectory(Path.GetDirectoryName(entryPath));
+                    if (string.IsNullOrEmpty(entry.Name))
+                        continue;
 
                     // Si el archivo existe se elimina y copia el nuevo
                     if (File.Exists(entryPath))

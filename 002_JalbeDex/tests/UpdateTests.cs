@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text;
 using Xunit;
 
 namespace JalbeDex.Tests
@@ -46,6 +47,7 @@ namespace JalbeDex.Tests
             Assert.Contains("JalbeDex: END", log);
             Assert.True(File.Exists(Path.Combine(folder, "CalreNo.dll")));
             Assert.True(File.Exists(Path.Combine(folder, "LEEME.txt")));
+            Assert.True(File.Exists(Path.Combine(folder, "Ayuda", "CobroQR.txt")));
             Assert.Contains("Se omite \"../fuera.txt\"", log);
             Assert.False(File.Exists(Path.Combine(root, "fuera.txt")));
             Assert.False(File.Exists(Path.Combine(folder, "301.zip")));
@@ -63,9 +65,26 @@ namespace JalbeDex.Tests
 
             string log = RunJalbeDex();
 
-            Assert.Contains("La versión actual (999) de EVRALIXMarket es superior a la disponible en la descarga (301)", log);
+            Assert.Contains("La versión actual (9.9.9) de EVRALIXMarket es superior a la disponible en la descarga (301)", log);
             Assert.DoesNotContain("Conectandose", log);
             Assert.False(File.Exists(Path.Combine(folder, "CalreNo.dll")));
+        }
+
+        [Fact]
+        public void Update_ComparesTheInstalledVersionPartByPart()
+        {
+            // This assembly's version 9.9.9 made 2.100: older than 3.0.1, though its digits joined make 2100.
+            byte[] host = File.ReadAllBytes(typeof(UpdateTests).Assembly.Location);
+            byte[] from = Encoding.Unicode.GetBytes("9.9.9"), to = Encoding.Unicode.GetBytes("2.100");
+            for (int i = 0; i <= host.Length - from.Length; i++)
+                if (host.AsSpan(i, from.Length).SequenceEqual(from))
+                    to.CopyTo(host, i);
+            File.WriteAllBytes(Path.Combine(folder, "EVRALIXMarket.exe"), host);
+
+            string log = RunJalbeDex();
+
+            Assert.DoesNotContain("La versión actual", log);
+            Assert.True(File.Exists(Path.Combine(folder, "CalreNo.dll")));
         }
 
         [Fact]
