@@ -18,7 +18,19 @@ static class MercadoPago
         var orders = new Dictionary<string, Order>();
         var onQr = new Dictionary<string, Order>();
         long nextPayment = 1_000_000_001;
-        var routes = app.MapGroup("").RequireHost("*:44328");
+        var host = app.MapGroup("").RequireHost("*:44328");
+        // As the real service: a request without a bearer token is refused, and one on the QR of a
+        // user other than the token's (the text after its last '-') is forbidden.
+        var routes = host.MapGroup("").AddEndpointFilter(async (context, next) =>
+        {
+            string token = context.HttpContext.Request.Headers.Authorization.ToString();
+            if (!token.StartsWith("Bearer ") || token.Length == "Bearer ".Length)
+                return Results.Unauthorized();
+            var userId = context.HttpContext.Request.RouteValues["userId"];
+            if (userId != null && !token.EndsWith("-" + userId))
+                return Results.StatusCode(403);
+            return await next(context);
+        });
 
         // Puts a new order on the point of sale's QR, replacing the one there.
         routes.MapPost("/mpmobile/instore/qr/{userId}/{posId}", (string userId, string posId, QRRequest request) =>
@@ -53,7 +65,7 @@ static class MercadoPago
         });
 
         // Only tests call this: records an approved payment of the amount on the order.
-        routes.MapPost("/pruebas/pagos", (string preference_id, double amount) =>
+        host.MapPost("/pruebas/pagos", (string preference_id, double amount) =>
         {
             lock (orders)
             {
