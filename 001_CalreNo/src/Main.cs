@@ -573,7 +573,7 @@ namespace CalreNo
 
             if (response.IsSuccessStatusCode)
             {
-                var jDoc = JsonDocument.Parse(response.Content.ReadAsStringAsync().Result);
+                using var jDoc = JsonDocument.Parse(response.Content.ReadAsStringAsync().Result);
                 JsonElement jDocRoot = jDoc.RootElement;
                 jDocRoot = jDocRoot.GetProperty("elements");
                 JsonElement.ArrayEnumerator jDocElements = jDocRoot.EnumerateArray();
@@ -583,20 +583,20 @@ namespace CalreNo
                     var merchantOrder = JsonSerializer.Deserialize<MerchantOrder>(element.ToString(), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                     if (merchantOrder.order_status.Equals("paid"))
                     {
-                        double totalPaid = 0;
+                        decimal totalPaid = 0;
                         string IdPago = string.Empty;
                         foreach (var item in merchantOrder.payments)
                         {
                             if (item.status.Equals("approved"))
                             {
                                 IdPago = item.id.ToString();
-                                // Amounts are summed as doubles, so payments such as 0.1 and 0.2
-                                // may not equal a total of 0.3 in the exact comparison below.
-                                totalPaid += item.total_paid_amount;
+                                // Amounts are summed as decimals, so payments such as 0.1 and 0.2
+                                // equal a total of 0.3 in the exact comparison below.
+                                totalPaid += (decimal)item.total_paid_amount;
                             }
                         }
 
-                        if (merchantOrder.total_amount == totalPaid)
+                        if ((decimal)merchantOrder.total_amount == totalPaid)
                         {
                             Devolucion = IdPago;
                             return true;

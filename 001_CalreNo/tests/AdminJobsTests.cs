@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Text.Json;
+using System.Threading.Tasks;
 using CalreNo.Models;
 using Xunit;
 
@@ -24,9 +25,11 @@ namespace CalreNo.Tests
         }
 
         [Fact]
-        public void EstadoAfip_GivesTheServiceStatus()
+        public async Task EstadoAfip_GivesTheServiceStatus()
         {
             Assert.Equal("AppServer: OK; DbServer: OK; AuthServer: OK", main.EstadoAfip());
+            // A second client once the first has sent requests.
+            Assert.Equal("AppServer: OK; DbServer: OK; AuthServer: OK", await new CalreNo.Business.AdminClient().Dummy());
         }
 
         [Fact]

@@ -37,8 +37,8 @@ namespace CalreNo.Tests
 
             Assert.Equal(new[] { 3 }, ds.Tables["Comprobantes"].Rows.Cast<DataRow>().Select(r => r.Field<int>("IdMovimiento")));
             Assert.Equal(new DateTime(2026, 11, 3, 11, 30, 45), ds.Tables["Comprobantes"].Rows[0].Field<DateTime>("FechaAlta"));
-            // Child rows are not filtered by Anulado, so the annulled invoice 4 shows there too.
-            Assert.Equal(new[] { 3, 4 }, ds.Tables["IVAs"].Rows.Cast<DataRow>().Select(r => r.Field<int>("IdMovimiento")).OrderBy(i => i));
+            // The annulled invoice 4 has tax rows too.
+            Assert.Equal(new[] { 3 }, ds.Tables["IVAs"].Rows.Cast<DataRow>().Select(r => r.Field<int>("IdMovimiento")));
             Assert.Empty(ds.Tables["Tributos"].Rows);
             Assert.Equal(3, ds.Tables["Imputaciones"].Rows.Cast<DataRow>().Single().Field<int>("IdMovimiento"));
         }

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Net.Http;
+using System.Threading.Tasks;
 using CalreNo.Business;
 using Xunit;
 
@@ -38,6 +40,24 @@ namespace CalreNo.Tests
             long last = Pay(order, "500.25");
             Assert.True(main.PagoQRConsultar(order, out answer));
             Assert.Equal(last.ToString(), answer);
+
+            // 0.1 + 0.2 as doubles is not 0.3.
+            Assert.True(main.PagoQRSolicitar("Venta 3", 0.3, "REF-3", out order));
+            Pay(order, "0.1");
+            last = Pay(order, "0.2");
+            Assert.True(main.PagoQRConsultar(order, out answer), answer);
+            Assert.Equal(last.ToString(), answer);
+        }
+
+        [Fact]
+        public async Task PagoQRSolicitar_KeepsTheTokenWhenARefreshFails()
+        {
+            Assert.True(main.PagoQRSolicitar("Venta 4", 10, "REF-4", out _));
+            // A second client once the first has sent requests; the QR of another user is
+            // forbidden, and the token refresh that follows fails.
+            Assert.Equal(HttpStatusCode.BadRequest, (await new MeliClient().Del("/mpmobile/instore/qr/1/CAJA01")).StatusCode);
+
+            Assert.True(main.PagoQRSolicitar("Venta 5", 10, "REF-5", out string answer), answer);
         }
 
         [Fact]

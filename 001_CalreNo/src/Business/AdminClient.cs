@@ -31,21 +31,21 @@ namespace CalreNo.Business
         public AdminClient() {
 
             // Any value other than DEV or TEST, including a missing setting, selects the
-            // production address.
-            switch (ConfigurationManager.AppSettings["ENVIRONMENT"])
-            {
-                case "DEV":
-                    // HttpClient rejects a BaseAddress change after its first request, so a second
-                    // AdminClient created later throws here.
-                    client.BaseAddress = new Uri("https://localhost:44327");
-                    break;
-                case "TEST":
-                    client.BaseAddress = new Uri("https://test-tunnel.example");
-                    break;
-                default:
-                    client.BaseAddress = new Uri("https://api.example");
-                    break;
-            }
+            // production address. HttpClient rejects a BaseAddress change after its first request,
+            // so only the first AdminClient sets it and a later one keeps it.
+            if (client.BaseAddress == null)
+                switch (ConfigurationManager.AppSettings["ENVIRONMENT"])
+                {
+                    case "DEV":
+                        client.BaseAddress = new Uri("https://localhost:44327");
+                        break;
+                    case "TEST":
+                        client.BaseAddress = new Uri("https://test-tunnel.example");
+                        break;
+                    default:
+                        client.BaseAddress = new Uri("https://api.example");
+                        break;
+                }
 
             client.DefaultRequestHeaders.Accept.Clear();
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
@@ -603,9 +603,11 @@ namespace CalreNo.Business
                     });
 
                     // Confirma la entrega de los mensajes
+                    // A confirmation that fails still leaves the message in the result; it is
+                    // delivered again next time.
                     foreach (var item in data.Resultado)
                     {
-                        await client.PostAsync($"mensajes/{item.Id}", null);
+                        try { await client.PostAsync($"mensajes/{item.Id}", null); } catch { }
                     }
 
                     return data;

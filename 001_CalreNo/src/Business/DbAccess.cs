@@ -47,7 +47,7 @@ namespace CalreNo.Business
         {
             if (disposing)
             {
-                cnBase.Close();
+                cnBase?.Close();
             }
         }
 
@@ -158,7 +158,8 @@ namespace CalreNo.Business
             }
             catch
             {
-
+                // A failed read gives no DataSet, so callers do not take a partial one for the document.
+                Ds = null;
             }
             finally
             {
@@ -205,7 +206,7 @@ namespace CalreNo.Business
                 SB.Append("SELECT i.IdMovimiento, i.Codigo, i.Nombre, i.BaseImponible, i.Importe ");
                 SB.Append("FROM vueMovimientosComposicionFE i ");
                 SB.Append("INNER JOIN vueMovimientosFE m ON i.IdMovimiento = m.IdMovimiento ");
-                SB.Append("WHERE i.Letra = 'I' AND m.CAE = @CAEA AND m.ComprobanteFiscal = @ComprobanteFiscal AND m.IdPtoVenta = @IdPtoVenta");
+                SB.Append("WHERE i.Letra = 'I' AND m.Anulado = 0 AND m.CAE = @CAEA AND m.ComprobanteFiscal = @ComprobanteFiscal AND m.IdPtoVenta = @IdPtoVenta");
                 SqlCommand cmd2 = new SqlCommand
                 {
                     Connection = cnBase,
@@ -223,7 +224,7 @@ namespace CalreNo.Business
                 SB.Append("SELECT i.IdMovimiento, i.Codigo, i.Nombre, i.Alicuota, i.BaseImponible, i.Importe ");
                 SB.Append("FROM vueMovimientosComposicionFE i ");
                 SB.Append("INNER JOIN vueMovimientosFE m ON i.IdMovimiento = m.IdMovimiento ");
-                SB.Append("WHERE i.Letra = 'T' AND m.CAE = @CAEA AND m.ComprobanteFiscal = @ComprobanteFiscal AND m.IdPtoVenta = @IdPtoVenta");
+                SB.Append("WHERE i.Letra = 'T' AND m.Anulado = 0 AND m.CAE = @CAEA AND m.ComprobanteFiscal = @ComprobanteFiscal AND m.IdPtoVenta = @IdPtoVenta");
                 SqlCommand cmd3 = new SqlCommand
                 {
                     Connection = cnBase,
@@ -243,7 +244,7 @@ namespace CalreNo.Business
                 // Joining on IdImputacion = IdMovimiento ties each linked document to the document
                 // that links it. m.IdMovimiento is what the caller groups by.
                 SB.Append("INNER JOIN vueMovimientosFE m ON i.IdImputacion = m.IdMovimiento ");
-                SB.Append("WHERE m.CAE = @CAEA AND m.ComprobanteFiscal = @ComprobanteFiscal AND m.IdPtoVenta = @IdPtoVenta");
+                SB.Append("WHERE m.Anulado = 0 AND m.CAE = @CAEA AND m.ComprobanteFiscal = @ComprobanteFiscal AND m.IdPtoVenta = @IdPtoVenta");
                 SqlCommand cmd4 = new SqlCommand
                 {
                     Connection = cnBase,
@@ -259,7 +260,8 @@ namespace CalreNo.Business
             }
             catch
             {
-
+                // A failed read gives no DataSet, so callers do not take incomplete tables.
+                Ds = null;
             }
             finally
             {

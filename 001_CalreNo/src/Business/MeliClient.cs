@@ -19,7 +19,7 @@ namespace CalreNo.Business
         private static readonly HttpClient client = new HttpClient();
         private string AccessToken;
         private string RefreshToken;
-        private readonly string fileJson = string.Empty;
+        private readonly string fileJson = Path.Combine(ConfigurationManager.AppSettings["PATHTKN"].ToString(), "meli_token.json");
         private readonly string AppId = "YOUR_APP_ID";
         private readonly string AppSecret = "YOUR_APP_SECRET";
 
@@ -34,12 +34,15 @@ namespace CalreNo.Business
             #region Access token prod
 
             // BaseAddress can only be set before the shared client sends its first request, so
-            // building a second instance after any call throws.
-            client.BaseAddress = new System.Uri(ConfigurationManager.AppSettings["MP_API_URL"] ?? "https://api.mercadolibre.com");
+            // only the first instance sets it and a later one keeps it.
+            if (client.BaseAddress == null)
+                client.BaseAddress = new System.Uri(ConfigurationManager.AppSettings["MP_API_URL"] ?? "https://api.mercadolibre.com");
             client.DefaultRequestHeaders.Accept.Clear();
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-            // Add appends rather than replaces, so each new instance adds these headers again to
-            // the shared client.
+            // Add appends rather than replaces, so each new instance removes these headers from
+            // the shared client before adding them again.
+            client.DefaultRequestHeaders.Remove("x-format-new");
+            client.DefaultRequestHeaders.Remove("X-Ttl-Store-Preference");
             client.DefaultRequestHeaders.Add("x-format-new", "true");
             client.DefaultRequestHeaders.Add("X-Ttl-Store-Preference", "180");
             // Starting with the configured token lets the first request succeed without a refresh;
@@ -54,6 +57,8 @@ namespace CalreNo.Business
         /// <returns></returns>
         private async Task<bool> GetRefreshToken()
         {
+            // Put back when the refresh fails, so the shared client does not go on unauthenticated.
+            var Authorization = client.DefaultRequestHeaders.Authorization;
             try
             {
                 // The bearer header is cleared so the refresh request is sent without the expired
@@ -65,10 +70,8 @@ namespace CalreNo.Business
                             "&client_secret=" + AppSecret +
                             "&refresh_token=" + RefreshToken;
 
-                var res = await client.PostAsync(resource, null);
+                using var res = await client.PostAsync(resource, null);
 
-                // On failure the Authorization header stays null, so later requests go out
-                // unauthenticated until a refresh succeeds.
                 if (res.IsSuccessStatusCode)
                 {
                     var obj = System.Text.Json.JsonSerializer.Deserialize<Token>(res.Content.ReadAsStringAsync().Result, new JsonSerializerOptions
@@ -85,8 +88,6 @@ namespace CalreNo.Business
                     // on.
                     client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", AccessToken);
 
-                    // Any exception here, including from the file path, is caught below and
-                    // reported as false even though the header already holds the new token.
                     using (FileStream createStream = File.Create(fileJson))
                     {
                         await System.Text.Json.JsonSerializer.SerializeAsync(createStream, obj);
@@ -98,11 +99,15 @@ namespace CalreNo.Business
                 }
                 else
                 {
+                    client.DefaultRequestHeaders.Authorization = Authorization;
                     return false;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _log.Logger("ML Autenticacion : " + ex.Message);
+                // A failure after the new token was set keeps it.
+                client.DefaultRequestHeaders.Authorization ??= Authorization;
                 return false;
             }
         }
@@ -130,6 +135,7 @@ namespace CalreNo.Business
                         // again.
                         if (await this.GetRefreshToken())
                         {
+                            response.Dispose();
                             response = await client.GetAsync(resource);
                             if (response.IsSuccessStatusCode)
                             {
@@ -181,6 +187,7 @@ namespace CalreNo.Business
                     {
                         if (await this.GetRefreshToken())
                         {
+                            response.Dispose();
                             // The same content object is sent a second time on retry.
                             response = await client.PostAsync(resource, (HttpContent)body);
                             if (response.IsSuccessStatusCode)
@@ -232,6 +239,7 @@ namespace CalreNo.Business
                     {
                         if (await this.GetRefreshToken())
                         {
+                            response.Dispose();
                             response = await client.PutAsync(resource, (HttpContent)body);
                             if (response.IsSuccessStatusCode)
                             {
@@ -281,6 +289,7 @@ namespace CalreNo.Business
                     {
                         if (await this.GetRefreshToken())
                         {
+                            response.Dispose();
                             response = await client.DeleteAsync(resource);
                             if (response.IsSuccessStatusCode)
                             {
