@@ -37,7 +37,7 @@ namespace CalreNo.Tests
 
             Assert.Equal(new[] { 3 }, ds.Tables["Comprobantes"].Rows.Cast<DataRow>().Select(r => r.Field<int>("IdMovimiento")));
             Assert.Equal(new DateTime(2026, 11, 3, 11, 30, 45), ds.Tables["Comprobantes"].Rows[0].Field<DateTime>("FechaAlta"));
-            // The annulled invoice 4 has tax rows too.
+            // The annulled invoice 4 has tax rows too; they stay out with it.
             Assert.Equal(new[] { 3 }, ds.Tables["IVAs"].Rows.Cast<DataRow>().Select(r => r.Field<int>("IdMovimiento")));
             Assert.Empty(ds.Tables["Tributos"].Rows);
             Assert.Equal(3, ds.Tables["Imputaciones"].Rows.Cast<DataRow>().Single().Field<int>("IdMovimiento"));

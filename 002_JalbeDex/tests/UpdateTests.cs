@@ -73,7 +73,8 @@ namespace JalbeDex.Tests
         [Fact]
         public void Update_ComparesTheInstalledVersionPartByPart()
         {
-            // This assembly's version 9.9.9 made 2.100: older than 3.0.1, though its digits joined make 2100.
+            // This assembly with its version 9.9.9 rewritten as 2.100: older than 3.0.1, though its
+            // digits joined make 2100.
             byte[] host = File.ReadAllBytes(typeof(UpdateTests).Assembly.Location);
             byte[] from = Encoding.Unicode.GetBytes("9.9.9"), to = Encoding.Unicode.GetBytes("2.100");
             for (int i = 0; i <= host.Length - from.Length; i++)
