@@ -31,15 +31,15 @@ namespace JalbeDex
 
             Funciones.write("", true);
             Funciones.write("********************** JalbeDex (" + info + "): RUN **********************", true);
-            string ConnectionStrings = GetConnectionString();
-            if (string.IsNullOrEmpty(ConnectionStrings))
+            string connectionString = GetConnectionString();
+            if (string.IsNullOrEmpty(connectionString))
             {
                 Funciones.write("No se puede acceder a la parametría del sistema. Proceso de actualización cancelado", true);
             }
             else
             {
                 int version;
-                if (Int32.TryParse(GetVersion(ConnectionStrings), out version) && CheckActualVersion(version))
+                if (Int32.TryParse(GetVersion(connectionString), out version) && CheckActualVersion(version))
                 {
                     Funciones.write("---------------------- Iniciando proceso de actualización del sistema ----------------------", true);
                     DescargarZipAPI(version.ToString());
@@ -55,18 +55,18 @@ namespace JalbeDex
 
         private static string GetConnectionString()
         {
-            string strJalbeDex = Path.Combine(AppPath, "EVRALIXMarket.exe.config");
-            string conecctionString;
-            if (File.Exists(strJalbeDex))
+            string strEVRALIXMarketConfig = Path.Combine(AppPath, "EVRALIXMarket.exe.config");
+            string connectionString;
+            if (File.Exists(strEVRALIXMarketConfig))
             {
                 try
                 {
-                    conecctionString = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap() { ExeConfigFilename = strJalbeDex }, ConfigurationUserLevel.None).ConnectionStrings.ConnectionStrings["ConnDB"].ToString();
+                    connectionString = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap() { ExeConfigFilename = strEVRALIXMarketConfig }, ConfigurationUserLevel.None).ConnectionStrings.ConnectionStrings["ConnDB"].ToString();
                 }
                 catch (Exception ex)
                 {
                     Funciones.write(string.Format("Se produjo un error al leer el archivo de configuración. Detalle: {0} - {1}", ex.Message, ex.InnerException), true);
-                    conecctionString = string.Empty;
+                    connectionString = string.Empty;
                 }
             }
             else
@@ -74,7 +74,7 @@ namespace JalbeDex
                 Funciones.write(string.Format("No se encuentra el archivo {0}", "EVRALIXMarket.exe.config"), true);
                 return string.Empty;
             }
-            return conecctionString;
+            return connectionString;
         }
 
         private static string GetVersion(string conn)
@@ -334,8 +334,7 @@ namespace JalbeDex
                     webClient.DownloadFile(downloadUrl, destinationPath);
                     Funciones.write(string.Format("Se descargó el archivo \"{0}\"...", destinationPath), true);
 
-                    string extractPath = AppPath;
-                    ExtractZipFile(destinationPath, extractPath);
+                    ExtractZipFile(destinationPath, AppPath);
                 }
                 catch (Exception ex)
                 {
