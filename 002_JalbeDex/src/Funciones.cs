@@ -18,10 +18,10 @@ namespace JalbeDex
             Console.WriteLine(mensaje + (string.IsNullOrEmpty(detalle) ? "" : " - " + detalle));
             if (InsertarLineaVacia)
                 Console.WriteLine("");
-            Funciones.logFile.Write("[{0} {1}]", (object)DateTime.Now.ToShortDateString(), (object)DateTime.Now.ToShortTimeString());
-            Funciones.logFile.Write(" {0}", (object)mensaje);
+            Funciones.logFile.Write("[{0} {1}]", DateTime.Now.ToShortDateString(), DateTime.Now.ToShortTimeString());
+            Funciones.logFile.Write(" {0}", mensaje);
             if (!"".Equals(detalle))
-                Funciones.logFile.Write(" - {0}", (object)detalle);
+                Funciones.logFile.Write(" - {0}", detalle);
             Funciones.logFile.WriteLine("");
             if (InsertarLineaVacia)
                 Funciones.logFile.WriteLine("");
@@ -38,8 +38,7 @@ namespace JalbeDex
             int day = DateTime.Now.Day;
             int month = DateTime.Now.Month;
             int year = DateTime.Now.Year;
-            string str = "";
-            string fecha = str + year.ToString();
+            string fecha = year.ToString();
             if (month < 10)
                 fecha = fecha + "0" + month.ToString();
             else
