@@ -187,8 +187,8 @@ namespace CalreNo
                     CbteAsociados.Add(new CbteAsociado
                     {
                         Tipo = int.Parse(dr.Field<string>("ComprobanteFiscal")),
-                        PtoVta = int.Parse(dr.Field<string>("Numero").ToString().Substring(0, 4)),
-                        Nro = dr.Field<string>("Numero").ToString().Substring(4, 8),
+                        PtoVta = int.Parse(dr.Field<string>("Numero").Substring(0, 4)),
+                        Nro = dr.Field<string>("Numero").Substring(4, 8),
                         Cuit = dr.Field<string>("CUIT"),
                         Fecha = dr.Field<DateTime>("Fecha").ToString("yyyyMMdd")
                     });
@@ -226,10 +226,10 @@ namespace CalreNo
 
                 FEComprobante feComprobante = new FEComprobante();
                 feComprobante.CantReg = 1;
-                feComprobante.CbteTipo = int.Parse(drComprobante.Field<string>("ComprobanteFiscal").ToString());
+                feComprobante.CbteTipo = int.Parse(drComprobante.Field<string>("ComprobanteFiscal"));
                 // The point of sale is taken from the first 4 digits of the same Numero used for
                 // the invoice number.
-                feComprobante.PtoVenta = int.Parse(drComprobante.Field<string>("Numero").ToString().Substring(0, 4));
+                feComprobante.PtoVenta = int.Parse(drComprobante.Field<string>("Numero").Substring(0, 4));
                 feComprobante.Comprobantes = comprobantes;
 
                 FERespuesta feRespuesta = client.CAESolicitar(feComprobante).Result;
@@ -258,18 +258,16 @@ namespace CalreNo
             DataSet ds = dbAccess.LeerComprobante(IdComprobante);
             if (ds != null && ds.Tables["Comprobantes"]?.Rows.Count > 0)
             {
-                Boolean Resultado;
                 DataRow drComprobante = ds.Tables["Comprobantes"].Rows[0];
                 FEConsulta feConsulta = new FEConsulta();
-                feConsulta.CbteNro = long.Parse(drComprobante.Field<string>("Numero").ToString().Substring(4, 8));
-                feConsulta.CbteTipo = int.Parse(drComprobante.Field<string>("ComprobanteFiscal").ToString());
-                feConsulta.PtoVenta = int.Parse(drComprobante.Field<string>("Numero").ToString().Substring(0, 4));
+                feConsulta.CbteNro = long.Parse(drComprobante.Field<string>("Numero").Substring(4, 8));
+                feConsulta.CbteTipo = int.Parse(drComprobante.Field<string>("ComprobanteFiscal"));
+                feConsulta.PtoVenta = int.Parse(drComprobante.Field<string>("Numero").Substring(0, 4));
                 var consulta = client.CAEConsultar(feConsulta).Result;
                 CAE = consulta.CAE;
                 VtoCAE = consulta.Vencimiento;
                 strErr = consulta.Error;
-                Resultado = consulta.Resultado;
-                return Resultado;
+                return consulta.Resultado;
             }
             else
             {
@@ -286,7 +284,6 @@ namespace CalreNo
         /// </summary>
         public bool CAEValidar(string CuitEmisor, string PtoVta, string ComprobanteFiscal, string NroComp, string FecComp, string ImpTotal, string CodAutorizacion, string DocTipoReceptor, string DocNroReceptor, ref string strErr)
         {
-            Boolean Resultado;
             FEValidacion feValidacion = new FEValidacion();
             feValidacion.CbteModo = "CAE";
             feValidacion.CuitEmisor = long.Parse(CuitEmisor);
@@ -302,8 +299,7 @@ namespace CalreNo
             feValidacion.DocNroReceptor = DocNroReceptor;
             var feRespuesta = client.CAEValidar(feValidacion).Result;
             strErr = feRespuesta.Error;
-            Resultado = feRespuesta.Resultado;
-            return Resultado;
+            return feRespuesta.Resultado;
         }
 
         public string CAEA(int Periodo, int Orden, string Accion)
@@ -367,8 +363,8 @@ namespace CalreNo
                         CbteAsociados.Add(new CbteAsociado
                         {
                             Tipo = int.Parse(dr.Field<string>("ComprobanteFiscal")),
-                            PtoVta = int.Parse(dr.Field<string>("Numero").ToString().Substring(0, 4)),
-                            Nro = dr.Field<string>("Numero").ToString().Substring(4, 8),
+                            PtoVta = int.Parse(dr.Field<string>("Numero").Substring(0, 4)),
+                            Nro = dr.Field<string>("Numero").Substring(4, 8),
                             Cuit = dr.Field<string>("CUIT"),
                             Fecha = dr.Field<DateTime>("Fecha").ToString("yyyyMMdd")
                         });

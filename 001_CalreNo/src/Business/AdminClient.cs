@@ -550,7 +550,7 @@ namespace CalreNo.Business
                     return new VersionesResultado(){};
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return new VersionesResultado() { };
             }
@@ -578,7 +578,7 @@ namespace CalreNo.Business
                     return new Versiones() { };
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return new Versiones() { };
             }
@@ -617,7 +617,7 @@ namespace CalreNo.Business
                     return new MensajesResultado() { };
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return new MensajesResultado() { };
             }

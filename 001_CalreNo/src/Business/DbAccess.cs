@@ -176,7 +176,7 @@ namespace CalreNo.Business
         public DataSet LeerComprobantesCAEA(string CAEA, string ComprobanteFiscal, int IdPtoVenta)
         {
             Conectar();
-            var SB = new StringBuilder();
+            StringBuilder SB;
             DataSet Ds = new DataSet();
             try
             {
@@ -309,7 +309,6 @@ namespace CalreNo.Business
                 {
                     if (sdr.Read())
                     {
-                        var tipo = sdr.GetDataTypeName(1);
                         // COUNT(*) is returned as int, which is why this cast matches. Changing it
                         // to COUNT_BIG would make the cast fail.
                         iu.Movimientos = (int)sdr["Movimientos"];
